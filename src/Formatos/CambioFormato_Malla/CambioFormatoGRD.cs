@@ -30,7 +30,7 @@ namespace CambioFormato
 
             strPathName = Directory.GetCurrentDirectory();
 
-            strPathOutXyz = strPathName + @"\XYZ";
+            strPathOutXyz = strPathName + Path.DirectorySeparatorChar + "XYZ";
             if (!Directory.Exists(strPathOutXyz))
             {
                 Directory.CreateDirectory(strPathOutXyz);
@@ -113,7 +113,7 @@ namespace CambioFormato
                 buf.Remove(0, buf.Length);
                 buf.Append(file);
 
-                strFile = buf.ToString().Substring(buf.ToString().LastIndexOf("\\") + 1).Trim();
+                strFile = buf.ToString().Substring(buf.ToString().LastIndexOf(Path.DirectorySeparatorChar) + 1).Trim();
                 strFile2 = strFile.ToUpper();
 
                 aBytes = null;
@@ -508,7 +508,7 @@ namespace CambioFormato
             StreamWriter sw = null;
 
             strLin.Remove(0, strLin.Length);
-            strLin.Append(strPathOutXyz).Append("\\").Append(strFile);
+            strLin.Append(strPathOutXyz).Append(Path.DirectorySeparatorChar).Append(strFile);
             string fileOut = Path.ChangeExtension(strLin.ToString(), "xyz");
 
             try
