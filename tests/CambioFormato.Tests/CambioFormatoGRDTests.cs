@@ -141,9 +141,16 @@ namespace CambioFormato.Tests
         {
             CambioFormatoGRD form = new CambioFormatoGRD();
             Archivos(form).Add(Archivo("dem1.asc", Malla));
+            // Paso de malla menor que la unidad y la fila norte partida en dos líneas
+            Archivos(form).Add(Archivo("dem3.asc",
+                "ncols 15\nnrows 2\nxllcorner 4500000\nyllcorner 10.5\ncellsize 0.1\nNODATA_value -9999\n" +
+                "1 2 3 4 5 6 7\n8 9 10 11 12 13 14 15\n" + string.Join(" ", Enumerable.Range(16, 15)) + "\n"));
 
             Assert.Empty(Pulsar(form, "button_Aplicar", f => f.DialogResult = DialogResult.OK));
             Assert.Equal(Esperado(Xyz), File.ReadAllText(Path.Combine(strDir, "XYZ", "DEM1.xyz")));
+            string[] aXyz3 = File.ReadAllLines(Path.Combine(strDir, "XYZ", "DEM3.xyz"));
+            Assert.Equal(new[] { "4500000 10.5 16", "4500001.4 10.5 30", "4500000 10.6 1", "4500000.7 10.6 8", "4500001.4 10.6 15", "\x1A" },
+                new[] { 0, 14, 15, 22, 29, 30 }.Select(n => aXyz3[n]));
         }
 
         [Fact]

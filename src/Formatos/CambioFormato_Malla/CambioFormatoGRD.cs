@@ -12,11 +12,11 @@ namespace CambioFormato
         public static string strPathName;
         public static string strPathOutXyz;
 
-        private int iPasoMalla;
-        private int iXmin;
-        private int iYmin;
-        private int iXmax;
-        private int iYmax;
+        private double iPasoMalla;
+        private double iXmin;
+        private double iYmin;
+        private double iXmax;
+        private double iYmax;
         private float fValorNulo;
 
         private NumberFormatInfo nfi = NumberFormatInfo.CurrentInfo;
@@ -203,13 +203,13 @@ namespace CambioFormato
             StringBuilder buf = new StringBuilder();
 
             int i, iNCol, iNRow;
-            int iXpto = 0;
+            double iXpto = 0;
             float fXpto = (float)0.0;
 
             string strLine;
             int iSpace = 0;
 
-            float fV = (float)0.0;
+            double fV = 0.0;
 
             i = 0;
             iNCol = iNRow = 0;
@@ -270,8 +270,8 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = float.Parse(strLine.Substring(iSpace));
-                iXmin = Convert.ToInt32(fV);
+                fV = double.Parse(strLine.Substring(iSpace));
+                iXmin = fV;
 
                 buf.Remove(0, buf.Length);
                 // Yllcorner
@@ -295,8 +295,8 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = float.Parse(strLine.Substring(iSpace));
-                iYmin = Convert.ToInt32(fV);
+                fV = double.Parse(strLine.Substring(iSpace));
+                iYmin = fV;
 
                 buf.Remove(0, buf.Length);
                 // CellSize
@@ -320,8 +320,8 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = float.Parse(strLine.Substring(iSpace));
-                iXpto = Convert.ToInt32(fV);
+                fV = double.Parse(strLine.Substring(iSpace));
+                iXpto = fV;
                 iPasoMalla = iXpto;
 
                 buf.Remove(0, buf.Length);
@@ -369,8 +369,8 @@ namespace CambioFormato
         private int[] LeerCotasESRI(byte[] aBytes, int iSalto)
         {
             int iIL, iXL;
-            iIL = Math.Abs(iYmax - iYmin) / iPasoMalla + 1;
-            iXL = Math.Abs(iXmax - iXmin) / iPasoMalla + 1;
+            iIL = Redondear(Math.Abs(iYmax - iYmin) / iPasoMalla) + 1;
+            iXL = Redondear(Math.Abs(iXmax - iXmin) / iPasoMalla) + 1;
             int iTotalRegistros = iIL * iXL;
             int[] aCotas = new int[iTotalRegistros];
 
@@ -457,6 +457,7 @@ namespace CambioFormato
                             jx = ix;
                         }
                     }
+                    iReg2 = jx;                             // la fila puede seguir en la línea siguiente
                     if (charLeido == '\r')
                     {
                         iReg++;
@@ -516,11 +517,11 @@ namespace CambioFormato
                 sw = Open_File(fileOut);
                 if (sw == null) return;
                 int iIL, iXL;
-                iIL = Math.Abs(iYmax - iYmin) / iPasoMalla + 1;
-                iXL = Math.Abs(iXmax - iXmin) / iPasoMalla + 1;
+                iIL = Redondear(Math.Abs(iYmax - iYmin) / iPasoMalla) + 1;
+                iXL = Redondear(Math.Abs(iXmax - iXmin) / iPasoMalla) + 1;
                 int iTotalRegistros = iIL * iXL;
-                int iX;
-                int iY = iYmin;
+                double iX;
+                double iY = iYmin;
                 int i, j;
                 i = j = 0;
 
@@ -545,11 +546,11 @@ namespace CambioFormato
                         {
                             fCota = (float)-999.0;
                         }
-                        iX = iX + iPasoMalla;
+                        iX = iXmin + (j + 1) * iPasoMalla;  // sin sumar el paso celda a celda, que acumula error
                         j++;
                         i++;
                     }
-                    iY = iY + iPasoMalla;
+                    iY = iYmin + (i / iXL) * iPasoMalla;
                 }
                 char c = Convert.ToChar(26);
                 sw.Write(c);
