@@ -184,6 +184,7 @@ namespace CambioFormato.Tests
         {
             CambioFormatoGRD form = new CambioFormatoGRD();
             Archivos(form).AddRange(new[] {
+                Directory.CreateDirectory(Path.Combine(strDir, "denegado.asc")).FullName,   // abrirlo da acceso denegado
                 Path.Combine(strDir, "falta.asc"),
                 Archivo("cabecera.asc", Malla.Replace("ncols 3", "ncols tres")),
                 Archivo("cotas.asc", Malla.Replace("20 21", "20 x")),
@@ -191,7 +192,7 @@ namespace CambioFormato.Tests
 
             List<string> titulos = Pulsar(form, "button_Aplicar", f => f.DialogResult = DialogResult.OK);
 
-            Assert.Equal(new[] { "", "", "ERROR LEYENDO CABECERA DEL FICHERO", "", "ERROR LEYENDO COTAS DE LA MALLA2", "" }, titulos);
+            Assert.Equal(new[] { "", "", "", "", "ERROR LEYENDO CABECERA DEL FICHERO", "", "ERROR LEYENDO COTAS DE LA MALLA2", "" }, titulos);
             Assert.Equal(new[] { "DEM1.xyz" }, Directory.GetFiles(Path.Combine(strDir, "XYZ")).Select(Path.GetFileName));
             Assert.Equal(Esperado(Xyz), File.ReadAllText(Path.Combine(strDir, "XYZ", "DEM1.xyz")));
         }

@@ -189,7 +189,7 @@ namespace CambioFormato
                     }
                 }
             }
-            catch (IOException er)
+            catch (Exception er)
             {
                 MessageBox.Show(er.Message);
                 error = true;
