@@ -203,13 +203,9 @@ namespace CambioFormato
             StringBuilder buf = new StringBuilder();
 
             int i, iNCol, iNRow;
-            double iXpto = 0;
-            float fXpto = (float)0.0;
 
             string strLine;
             int iSpace = 0;
-
-            double fV = 0.0;
 
             i = 0;
             iNCol = iNRow = 0;
@@ -270,8 +266,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = double.Parse(strLine.Substring(iSpace));
-                iXmin = fV;
+                iXmin = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 // Yllcorner
@@ -295,8 +290,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = double.Parse(strLine.Substring(iSpace));
-                iYmin = fV;
+                iYmin = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 // CellSize
@@ -320,9 +314,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fV = double.Parse(strLine.Substring(iSpace));
-                iXpto = fV;
-                iPasoMalla = iXpto;
+                iPasoMalla = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 while (i < aBytes.Length)
@@ -345,13 +337,12 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                fXpto = float.Parse(strLine.Substring(iSpace));
+                fValorNulo = float.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
 
-                iXmax = iXmin + ((iNCol - 1) * iXpto);
-                iYmax = iYmin + ((iNRow - 1) * iXpto);
-                fValorNulo = fXpto;
+                iXmax = iXmin + ((iNCol - 1) * iPasoMalla);
+                iYmax = iYmin + ((iNRow - 1) * iPasoMalla);
             }
             catch (Exception e)
             {
@@ -374,10 +365,9 @@ namespace CambioFormato
             int iTotalRegistros = iIL * iXL;
             int[] aCotas = new int[iTotalRegistros];
 
-            int iReg, iPos;
+            int iReg;
             bool error = false;
 
-            iPos = 0;
             iReg = iSalto;
 
             StringBuilder strBuf = new StringBuilder();
