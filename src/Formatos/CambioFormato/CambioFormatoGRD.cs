@@ -129,7 +129,7 @@ namespace CambioFormato
 
                 iPasoMalla = 0;
                 iXmin = iYmin = iXmax = iYmax = 0;
-                fValorNulo = (float)-999.0;
+                fValorNulo = -999F;
 
                 // Leemos Cabecera
                 iSalto = 0;
@@ -373,7 +373,7 @@ namespace CambioFormato
             StringBuilder strBuf = new StringBuilder();
 
             char cEsp = ' ';
-            char cPre = (char)0x30;
+            char cPre = '0';
 
             // Hago un split para separar cada valor y pasarlo a int
             // si el valor es el valor nulo le asigno -999
@@ -422,7 +422,7 @@ namespace CambioFormato
                     string buff = strBuf.ToString().Trim();
                     char[] charArray = new char[] { ' ' };
                     buf = buff.Split(charArray);
-                    float fV = (float)0.0;
+                    float fV = 0F;
                     int iV = 0;
                     jx = iReg2;
                     foreach (string sx in buf)
@@ -430,11 +430,11 @@ namespace CambioFormato
                         fV = float.Parse(sx);
                         if (fV - fValorNulo == 0F)
                         {
-                            fV = (float)-999.0;
+                            fV = -999F;
                         }
-                        else if (fV <= (float)-999.0)
+                        else if (fV <= -999F)
                         {
-                            fV = (float)-999.0;
+                            fV = -999F;
                         }
                         iV = Redondear(fV * 1000);
                         aCotas[jx + ((iIL - 1 - iy) * iXL)] = iV;
@@ -515,7 +515,7 @@ namespace CambioFormato
                 int i, j;
                 i = j = 0;
 
-                float fCota = (float)0.0;
+                float fCota = 0F;
                 int iMin = -999 * 1000;
                 int iMax = 4000 * 1000;
 
@@ -529,12 +529,12 @@ namespace CambioFormato
                     {
                         if (aCotas[i] > iMin && aCotas[i] < iMax)
                         {
-                            fCota = ((float)aCotas[i]) / ((float)1000.0);
+                            fCota = aCotas[i] / 1000F;
                             sw.WriteLine("{0} {1} {2}", iX, iY, fCota);
                         }
                         else
                         {
-                            fCota = (float)-999.0;
+                            fCota = -999F;
                         }
                         iX = iXmin + (j + 1) * iPasoMalla;  // sin sumar el paso celda a celda, que acumula error
                         j++;
