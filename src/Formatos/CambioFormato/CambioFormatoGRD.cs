@@ -12,11 +12,11 @@ namespace CambioFormato
         public static string strPathName;
         public static string strPathOutXyz;
 
-        private double iPasoMalla;
-        private double iXmin;
-        private double iYmin;
-        private double iXmax;
-        private double iYmax;
+        private double dPasoMalla;
+        private double dXmin;
+        private double dYmin;
+        private double dXmax;
+        private double dYmax;
         private float fValorNulo;
 
         private NumberFormatInfo nfi = NumberFormatInfo.CurrentInfo;
@@ -127,8 +127,8 @@ namespace CambioFormato
                     continue;
                 }
 
-                iPasoMalla = 0;
-                iXmin = iYmin = iXmax = iYmax = 0;
+                dPasoMalla = 0;
+                dXmin = dYmin = dXmax = dYmax = 0;
                 fValorNulo = -999F;
 
                 // Leemos Cabecera
@@ -266,7 +266,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                iXmin = double.Parse(strLine.Substring(iSpace));
+                dXmin = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 // Yllcorner
@@ -290,7 +290,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                iYmin = double.Parse(strLine.Substring(iSpace));
+                dYmin = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 // CellSize
@@ -314,7 +314,7 @@ namespace CambioFormato
                 }
                 strLine = buf.ToString().Trim();
                 iSpace = strLine.IndexOf(" ");
-                iPasoMalla = double.Parse(strLine.Substring(iSpace));
+                dPasoMalla = double.Parse(strLine.Substring(iSpace));
 
                 buf.Remove(0, buf.Length);
                 while (i < aBytes.Length)
@@ -341,8 +341,8 @@ namespace CambioFormato
 
                 buf.Remove(0, buf.Length);
 
-                iXmax = iXmin + ((iNCol - 1) * iPasoMalla);
-                iYmax = iYmin + ((iNRow - 1) * iPasoMalla);
+                dXmax = dXmin + ((iNCol - 1) * dPasoMalla);
+                dYmax = dYmin + ((iNRow - 1) * dPasoMalla);
             }
             catch (Exception e)
             {
@@ -360,8 +360,8 @@ namespace CambioFormato
         private int[] LeerCotasESRI(byte[] aBytes, int iSalto)
         {
             int iIL, iXL;
-            iIL = Redondear(Math.Abs(iYmax - iYmin) / iPasoMalla) + 1;
-            iXL = Redondear(Math.Abs(iXmax - iXmin) / iPasoMalla) + 1;
+            iIL = Redondear(Math.Abs(dYmax - dYmin) / dPasoMalla) + 1;
+            iXL = Redondear(Math.Abs(dXmax - dXmin) / dPasoMalla) + 1;
             int iTotalRegistros = iIL * iXL;
             int[] aCotas = new int[iTotalRegistros];
 
@@ -507,11 +507,11 @@ namespace CambioFormato
                 sw = Open_File(fileOut);
                 if (sw == null) return;
                 int iIL, iXL;
-                iIL = Redondear(Math.Abs(iYmax - iYmin) / iPasoMalla) + 1;
-                iXL = Redondear(Math.Abs(iXmax - iXmin) / iPasoMalla) + 1;
+                iIL = Redondear(Math.Abs(dYmax - dYmin) / dPasoMalla) + 1;
+                iXL = Redondear(Math.Abs(dXmax - dXmin) / dPasoMalla) + 1;
                 int iTotalRegistros = iIL * iXL;
-                double iX;
-                double iY = iYmin;
+                double dX;
+                double dY = dYmin;
                 int i, j;
                 i = j = 0;
 
@@ -523,24 +523,24 @@ namespace CambioFormato
                 while (i < iTotalRegistros)
                 {
                     j = 0;
-                    iX = iXmin;
+                    dX = dXmin;
                     strLin.Remove(0, strLin.Length);
                     while (j < iXL)
                     {
                         if (aCotas[i] > iMin && aCotas[i] < iMax)
                         {
                             fCota = aCotas[i] / 1000F;
-                            sw.WriteLine("{0} {1} {2}", iX, iY, fCota);
+                            sw.WriteLine("{0} {1} {2}", dX, dY, fCota);
                         }
                         else
                         {
                             fCota = -999F;
                         }
-                        iX = iXmin + (j + 1) * iPasoMalla;  // sin sumar el paso celda a celda, que acumula error
+                        dX = dXmin + (j + 1) * dPasoMalla;  // sin sumar el paso celda a celda, que acumula error
                         j++;
                         i++;
                     }
-                    iY = iYmin + (i / iXL) * iPasoMalla;
+                    dY = dYmin + (i / iXL) * dPasoMalla;
                 }
                 char c = Convert.ToChar(26);
                 sw.Write(c);
